@@ -53,7 +53,7 @@ namespace Microsoft.SmartDevice.MultiTargeting.Connectivity
 		public IEnumerable<ConnectableDevice> GetConnectableDevices(bool refresh)
 		{
 			var root = Environment.GetEnvironmentVariable("WP8_DEVICES");
-			if (string.IsNullOrEmpty(root) || !Directory.Exists(root))
+			if (!Directory.Exists(root))
 				return Enumerable.Empty<ConnectableDevice>();
 			
 			return Directory.GetDirectories(root)
