@@ -189,11 +189,11 @@ namespace Unity
 					Log("Launching app.");
 					remapp.Launch();
 					
-					// Loops until "quit"; if standard input closes, ReadLine returns null and this
-					// keeps looping.
+					// Loops until "quit"; if standard input closes, ReadLine returns null, which
+					// ends the session as "quit" does.
 					while (test)
 					{
-						var line = Console.ReadLine();
+						var line = Console.ReadLine() ?? "quit";
 						if (line == "quit")
 						{
 							Log("Received quit command.");

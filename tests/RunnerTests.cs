@@ -34,12 +34,14 @@ namespace Unity
 			Assert.False(File.Exists(Path.Combine(dir, "ApplicationIcon.png")));
 		}
 
-		[Fact]
-		public void TestSessionLogsCommandsAndUninstalls()
+		[Theory]
+		[InlineData("hello\nquit\n")]
+		[InlineData("hello\n")]
+		public void TestSessionLogsCommandsAndUninstalls(string input)
 		{
 			Directory.CreateDirectory(Path.Combine(dir, "devices", "Phone"));
 			
-			var output = Run(0, "hello\nquit\n", WriteXap(), "--test");
+			var output = Run(0, input, WriteXap(), "--test");
 			
 			Assert.Contains("Unknown command \"hello\".", output);
 			Assert.Contains("Received quit command.", output);
@@ -94,10 +96,12 @@ namespace Unity
 			{
 				process.StandardInput.Write(input);
 				process.StandardInput.Close();
+				var exited = process.WaitForExit(60000);
+				if (!exited)
+					process.Kill();
 				var output = process.StandardOutput.ReadToEnd();
-				process.WaitForExit();
 				
-				Assert.True(exitCode == process.ExitCode, output);
+				Assert.True(exited && exitCode == process.ExitCode, output);
 				return output;
 			}
 		}
