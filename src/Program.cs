@@ -44,7 +44,7 @@ namespace Unity
 			}
 			catch (SmartDeviceException e)
 			{
-				Log(e.ToString());
+				Log("{0}", e);
 				
 				switch ((uint) e.ErrorCode)
 				{
@@ -63,7 +63,7 @@ namespace Unity
 			}
 			catch (Exception e)
 			{
-				Log(e.ToString());
+				Log("{0}", e);
 			}
 			finally
 			{

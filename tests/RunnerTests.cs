@@ -54,6 +54,12 @@ namespace Unity
 			Assert.Contains("Usage: WP8PlayerRunner.exe <xapFile>", Run(1, ""));
 		}
 
+		[Fact]
+		public void MissingXapWithBracesInNameExitsWithMinusOne()
+		{
+			Assert.Contains("{1}.xap", Run(255, "", Path.Combine(dir, "{1}.xap")));
+		}
+
 		[Theory]
 		[InlineData(null, 255, "Device not found.")]
 		[InlineData("89731810", 1, "0x89731810")]
